@@ -15,6 +15,11 @@ namespace Outlook
                 outType = Type.GetTypeFromProgID("Outlook.Application", true);
 
             }
+            catch (NotImplementedException)
+            {
+                // No COM here (Mono): take the Outlook stand-in in stubs/Outlook
+                outType = (Type)Activator.CreateInstance(Type.GetType("OutlookStub.OutlookType, OutlookStub", true));
+            }
             catch (Exception e)
             {
                 outObject = null;

@@ -37,12 +37,11 @@ namespace PIMWeb {
     }
 
     public static void outLogon(ResponseInfo ri) {
-      if (logonPage == null) {
-        if (!ri.returnwml) {
-          logonPage = loadFile(rootDir + "/Messages/logon.html");
-        } else {
-          logonPage = loadFile(rootDir + "/Messages/logon.wml");
-        }
+      string logonPage;
+      if (!ri.returnwml) {
+        logonPage = loadFile(rootDir + "/Messages/logon.html");
+      } else {
+        logonPage = loadFile(rootDir + "/Messages/logon.wml");
       }
       ri.writer.Write(logonPage);
     }
@@ -1170,7 +1169,6 @@ Console.WriteLine("3");
       }
 
       private static string rootDir = Application.StartupPath;
-      private static string logonPage = null;
       private const int MAX_MSG_SIZE = 1200;
       private const int MSG_PER_PAGE = 20;
       private const int ITEMS_PER_WMLPAGE = 7;

@@ -1,0 +1,4 @@
+namespace PIMWeb
+{
+    public delegate void ResponseMethod(ResponseInfo ri);
+}
