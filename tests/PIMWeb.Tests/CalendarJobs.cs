@@ -1,0 +1,98 @@
+using System;
+using Xunit;
+
+namespace PIMWeb.Tests
+{
+    public class CalendarJobs
+    {
+        [Fact]
+        public void Job10_CalendarViewsOffsetsAndDelete()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string day = t.Get("/calendar?v=Day", token);
+                Assert.Contains(DateTime.Today.AddHours(10).ToString(), day);
+                Assert.Contains("Weekly call", day);
+                Assert.DoesNotMatch("appointmentdetail[^>]*>\\s*Weekly call", day);
+                Assert.Matches("appointmentdetail[^>]*>\\s*Standup", day);
+                Assert.DoesNotContain("Review", day);
+                Assert.Contains("Review", t.Get("/calendar?v=Day&b=3", token));
+                string week = t.Get("/calendar?v=Week", token);
+                Assert.Contains("Review", week);
+                Assert.Contains("120</font>", week);
+                // Unregistered: three of the four in this month
+                string month = t.Get("/calendar?v=Month", token);
+                Assert.Contains("Review", month);
+                Assert.DoesNotContain("Conference", month);
+                Assert.Contains("All Day</font>", t.Get("/calendar?v=Week&b=2", token));
+                Assert.Contains("Trip", t.Get("/calendar?v=Month&b=1", token));
+                string deleted = t.Get("/calendar?v=Day&d=" + TestServer.Id(day, "a=", "Standup"), token);
+                Assert.Contains("Weekly call", deleted);
+                Assert.DoesNotContain("Standup", deleted);
+                Assert.DoesNotContain("Standup", t.Get("/calendar?v=Day", token));
+            }
+        }
+
+        [Fact]
+        public void Job11_AppointmentDetail()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string id = TestServer.Id(t.Get("/calendar?v=Day", token), "a=", "Standup");
+                string page = t.Get("/appointmentdetail?a=" + id + "&v=Day&b=0", token);
+                foreach (string field in new string[] { "Standup", DateTime.Today.AddHours(10).ToString(), "\n60</font>", "Room 1", "Daily sync" })
+                    Assert.Contains(field, page);
+            }
+        }
+
+        [Fact]
+        public void Job12_NewAndEditAppointmentForms()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string empty = t.Get("/editappointment", token);
+                Assert.Contains("New Appointment", empty);
+                Assert.Contains("<form method=\"POST\" action=\"/saveapt\">", empty);
+                string id = TestServer.Id(t.Get("/calendar?v=Week", token), "a=", "Review");
+                string edit = t.Get("/editappointment?a=" + id + "&v=Week&b=0", token);
+                Assert.Contains("Edit Appointment", edit);
+                Assert.Contains("<input type=\"hidden\" name=\"a\" value=\"" + id + "\">", edit);
+                Assert.Contains("value=\"Review\"", edit);
+                Assert.Matches("name=\"StartHour\">(\\s*<option\\s*>\\d+</option>){1}\\s*<option\\s*selected\\s*>2<", edit);
+            }
+        }
+
+        [Fact]
+        public void Job13_SaveUnregisteredSavesNothingAndShowsTheCalendar()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page = t.Post("/saveapt", "SUBJECT=Dinner&LOC=Home&StartMonth=1&StartDay=1&StartYear=2001&StartHour=7"
+                    + "&StartMin=00&StartAMPM=PM&EndMonth=1&EndDay=1&EndYear=2001&EndHour=8&EndMin=00&EndAMPM=PM&BODY=&save=Save", t.Owner());
+                Assert.Contains("<b>Calendar</b>", page);
+                Assert.Equal(5, t.server.namesp.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Count);
+            }
+        }
+
+        [Fact]
+        public void Job17_GuestGetsTheCalendarOnly()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page;
+                string token = t.Logon("/plogon", "guest", "visit", out page);
+                Assert.Contains("<b>Calendar</b>", page);
+                Assert.DoesNotContain("href=\"/inbox\"", page);
+                string id = TestServer.Id(page, "a=", "Standup");
+                Assert.Contains("Daily sync", t.Get("/appointmentdetail?a=" + id + "&v=Week&b=0", token));
+                Assert.Contains("value=\"Standup\"", t.Get("/editappointment?a=" + id + "&v=Week&b=0", token));
+                Assert.Contains("<b>Calendar</b>", t.Post("/saveapt", "SUBJECT=Dinner&save=Save", token));
+                foreach (string path in new string[] { "/inbox", "/contacts", "/contactdetail?n=41&r=A", "/compose", "/home" })
+                    Assert.DoesNotContain("<", t.Get(path, token));
+            }
+        }
+    }
+}

@@ -1,0 +1,166 @@
+using System;
+using Xunit;
+
+namespace PIMWeb.Tests
+{
+    public class MailJobs
+    {
+        [Fact]
+        public void Job2_LogonPagesForBrowserAndPhone()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string html = t.Get("/", null);
+                Assert.Contains("<form method=\"POST\" action=\"/plogon\">", html);
+                Assert.Contains("name=\"NAME\"", html);
+                Assert.Contains("name=\"PW\"", html);
+                // The WML card, even after an HTML logon page was served
+                string wml = t.Get("/wml/", null);
+                Assert.Contains("<go href=\"/wml/plogon\" method=\"post\">", wml);
+                Assert.Contains("<input name=\"PW\"", wml);
+                Assert.DoesNotContain("<form", wml);
+            }
+        }
+
+        [Fact]
+        public void Job3_LogonKeepsTheSessionUntilLogoff()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page;
+                string token = t.Logon("/plogon", "owner", "secret", out page);
+                Assert.Contains("Top:Inbox</b>", page);
+                Assert.Contains("Budget &amp; plans", t.Get("/inbox", token));
+                string off = t.Get("/logoff", token);
+                Assert.Contains("Set-Cookie: PIMWEB=LOGGEDOFF;", off);
+                Assert.Contains("action=\"/plogon\"", off);
+                string after = t.Get("/inbox", token);
+                Assert.Contains("action=\"/plogon\"", after);
+                Assert.DoesNotContain("Budget", after);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordOrUnknownCookieGetsOnlyTheLogonPage()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page;
+                Assert.Null(t.Logon("/plogon", "owner", "wrong", out page));
+                Assert.Contains("action=\"/plogon\"", page);
+                Assert.Null(t.Logon("/plogon", "guest", "secret", out page));
+                string forged = t.Get("/inbox", new string('A', 64));
+                Assert.Contains("action=\"/plogon\"", forged);
+                Assert.DoesNotContain("Budget", forged);
+            }
+        }
+
+        [Fact]
+        public void Job4_InboxListsTheNewestThreeAndTheFolders()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page;
+                string token = t.Logon("/plogon", "owner", "secret", out page);
+                Assert.Contains("Top:Inbox (5)", page);
+                Assert.Contains("Top:Inbox:Archive (1)", page);
+                int budget = page.IndexOf("Budget &amp; plans"), lunch = page.IndexOf("Lunch"), invoice = page.IndexOf("Invoice 7");
+                Assert.True(0 < budget && budget < lunch && lunch < invoice);
+                Assert.DoesNotContain("Party", page);
+                Assert.Contains("Bob Chen</a>", page);
+                Assert.Contains(DateTime.Today.AddDays(-1).AddHours(9).ToString(), page);
+                Assert.Matches("<a href=\"/messagedetail\\?m=[0-9A-F]+&f=[0-9A-F]+&b=0\">\\s*Bob Chen", page);
+                string archive = t.Get("/inbox?f=" + TestServer.Id(page, "value=\"", "Top:Inbox:Archive"), token);
+                Assert.Contains("Top:Inbox:Archive</b>", archive);
+                Assert.Contains("Archived report", archive);
+                Assert.DoesNotContain("Lunch", archive);
+            }
+        }
+
+        [Fact]
+        public void Job5_DeleteTakesTheMessageOutOfTheFolder()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string page = t.Get("/inbox?d=" + TestServer.Id(t.Get("/inbox", token), "m=", "Lunch"), token);
+                Assert.DoesNotContain("Lunch", page);
+                page = t.Get("/inbox", token);
+                Assert.DoesNotContain("Lunch", page);
+                Assert.Contains("Party", page);
+            }
+        }
+
+        [Fact]
+        public void Job6_MoveTakesTheMessageToTheOtherFolder()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string inbox = t.Get("/inbox", token);
+                string src = TestServer.Id(inbox, "value=\"", "Top:Inbox (");
+                string dest = TestServer.Id(inbox, "value=\"", "Top:Inbox:Archive");
+                string msg = TestServer.Id(inbox, "m=", "Lunch");
+                string detail = t.Get("/messagedetail?m=" + msg + "&f=" + src + "&b=0", token);
+                string store = TestServer.Id(detail, "name=\"s\" value=\"", "name=\"b\"");
+                string moved = t.Get("/inbox?mf=" + src + "&m=" + msg + "&s=" + store + "&b=0&f=" + dest + "&Move=Move", token);
+                Assert.Contains("Top:Inbox:Archive</b>", moved);
+                Assert.Contains("Lunch", moved);
+                Assert.DoesNotContain("Lunch", t.Get("/inbox", token));
+            }
+        }
+
+        [Fact]
+        public void Job7_MessageDetailShowsTheFieldsAndTheOtherFolders()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string inbox = t.Get("/inbox", token);
+                string page = t.Get("/messagedetail?m=" + TestServer.Id(inbox, "m=", "Bob Chen") + "&f="
+                    + TestServer.Id(inbox, "&f=", "Bob Chen") + "&b=0", token);
+                foreach (string field in new string[] { "Bob Chen", "Owner; Alice Walker", "Carol Diaz", "Budget &amp; plans",
+                    "Line one<br>Line two", DateTime.Today.AddDays(-1).AddHours(9).ToString() })
+                    Assert.Contains(field, page);
+                Assert.Contains(">Top:Inbox:Archive (1)</option>", page);
+                Assert.DoesNotContain(">Top:Inbox (", page);
+            }
+        }
+
+        [Fact]
+        public void Job8_ComposeReplyReplyAllAndForward()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string token = t.Owner();
+                string inbox = t.Get("/inbox", token);
+                string which = TestServer.Id(inbox, "m=", "Bob Chen") + "&f=" + TestServer.Id(inbox, "&f=", "Bob Chen") + "&b=0";
+                string empty = t.Get("/compose", token);
+                Assert.Contains("<form method=\"POST\" action=\"/send\">", empty);
+                Assert.Matches("name=\"TO\" size=\"60\"\\s*>", empty);
+                string reply = t.Get("/compose?r=" + which, token);
+                Assert.Contains("value=\"bob@example.com\"", reply);
+                Assert.Contains("value=\"RE: Budget &amp; plans\"", reply);
+                Assert.Contains("-----Original Message-----", reply);
+                Assert.Contains("Line one", reply);
+                string all = t.Get("/compose?ra=" + which, token);
+                Assert.Contains("value=\"bob@example.com; owner@example.com; alice@example.com; carol@example.com\"", all);
+                Assert.Contains("value=\"Carol Diaz\"", all);
+                string forward = t.Get("/compose?fw=" + which, token);
+                Assert.Contains("value=\"FW: Budget &amp; plans\"", forward);
+                Assert.Contains("Line one", forward);
+            }
+        }
+
+        [Fact]
+        public void Job9_SendUnregisteredSendsNothingAndShowsTheInbox()
+        {
+            using (TestServer t = new TestServer())
+            {
+                string page = t.Post("/send", "TO=x%40example.com&CC=&BCC=&SUBJECT=Hello&BODY=Hi&send=Send", t.Owner());
+                Assert.Contains("Top:Inbox</b>", page);
+                Assert.Contains(">Top:Sent Items</option>", page);
+            }
+        }
+    }
+}
