@@ -75,6 +75,7 @@ Line two</Body>
             if (configure != null)
                 configure(server.config);
             server.startPIMServer();
+            File.Delete(file);
             poller = new Thread(() => { while (running) { server.pollServer(); Thread.Sleep(5); } });
             poller.Start();
         }
