@@ -210,10 +210,7 @@ namespace PIMWeb
                 if (command.StartsWith("wml"))
                 {
                     if (!server.config.enableWML)
-                    {
-                        clean();
-                        return;
-                    }
+                    { clean(); return; }
                     writer.WriteLine("HTTP/1.1 200 OK");
                     writer.WriteLine("Content-Type: text/vnd.wap.wml; charset=iso-8859-1");
                     writer.WriteLine("Cache-Control: must-revalidate, max-age=0");
@@ -224,10 +221,7 @@ namespace PIMWeb
                 else
                 {
                     if (!server.config.enableHTML)
-                    {
-                        clean();
-                        return;
-                    }
+                    { clean(); return; }
                     writer.WriteLine("HTTP/1.1 200 OK");
                     writer.WriteLine("Connection: close");
                     writer.WriteLine("Cache-Control: Max-age = 0");

@@ -37,11 +37,13 @@ namespace PIMWeb {
     }
 
     public static void outLogon(ResponseInfo ri) {
-      string logonPage;
-      if (!ri.returnwml) {
-        logonPage = loadFile(rootDir + "/Messages/logon.html");
-      } else {
-        logonPage = loadFile(rootDir + "/Messages/logon.wml");
+      string logonPage = null;
+      if (logonPage == null) {
+        if (!ri.returnwml) {
+          logonPage = loadFile(rootDir + "/Messages/logon.html");
+        } else {
+          logonPage = loadFile(rootDir + "/Messages/logon.wml");
+        }
       }
       ri.writer.Write(logonPage);
     }
