@@ -37,13 +37,11 @@ namespace PIMWeb {
     }
 
     public static void outLogon(ResponseInfo ri) {
-      string logonPage = null;
-      if (logonPage == null) {
-        if (!ri.returnwml) {
-          logonPage = loadFile(rootDir + "/Messages/logon.html");
-        } else {
-          logonPage = loadFile(rootDir + "/Messages/logon.wml");
-        }
+      string logonPage;
+      if (!ri.returnwml) {
+        logonPage = loadFile(rootDir + "/Messages/logon.html");
+      } else {
+        logonPage = loadFile(rootDir + "/Messages/logon.wml");
       }
       ri.writer.Write(logonPage);
     }
