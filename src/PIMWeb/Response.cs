@@ -909,7 +909,7 @@ namespace PIMWeb {
         ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
         ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Message Detail</b></font></p></h1>");
         ri.writer.WriteLine("<a href=\"/inbox?f=" + folderID + "&b=" + beginOffset + "\">Return to Mail Folder</a>");
-        ri.writer.WriteLine(" | <a href=\"/inbox?d=" + entryID + "\">Delete</a>");
+        ri.writer.WriteLine(" | <a href=\"/inbox?d=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Delete</a>");
         ri.writer.WriteLine(" | <a href=\"/compose?fw=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Forward</a>");
         ri.writer.WriteLine(" | <a href=\"/compose?r=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Reply</a>");
         ri.writer.WriteLine(" | <a href=\"/compose?ra=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Reply All</a>");

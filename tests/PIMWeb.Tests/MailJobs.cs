@@ -88,6 +88,13 @@ namespace PIMWeb.Tests
                 page = t.Get("/inbox", token);
                 Assert.DoesNotContain("Lunch", page);
                 Assert.Contains("Party", page);
+                // The Delete link of a message opened from another folder
+                string archive = TestServer.Id(page, "value=\"", "Top:Inbox:Archive");
+                string detail = t.Get("/messagedetail?m=" + TestServer.Id(t.Get("/inbox?f=" + archive, token), "m=", "Archived report")
+                    + "&f=" + archive + "&b=0", token);
+                page = t.Get(System.Text.RegularExpressions.Regex.Match(detail, "<a href=\"([^\"]+)\">Delete</a>").Groups[1].Value, token);
+                Assert.Contains("Top:Inbox:Archive</b>", page);
+                Assert.DoesNotContain("Archived report", t.Get("/inbox?f=" + archive, token));
             }
         }
 
