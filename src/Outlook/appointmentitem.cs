@@ -14,7 +14,7 @@ namespace Outlook
             MAPIFolder cal = (MAPIFolder)namesp.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
             Items items = cal.Items.Restrict(r);
             AppointmentItem a = (AppointmentItem) items.GetFirstAppointment();
-            for (int i=1;i<items.Count;i++)
+            for (int i=1;i<=items.Count;i++)
             {
                 string tEntryID = a.EntryID;
                 if (tEntryID.Equals(entryID))

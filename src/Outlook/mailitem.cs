@@ -121,11 +121,11 @@ namespace Outlook
             }
         }
 
-        public string Recipients
+        public object Recipients
         {
             get
             {
-                return (string)outType.InvokeMember("Recipients", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
+                return outType.InvokeMember("Recipients", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 

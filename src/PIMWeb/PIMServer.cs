@@ -27,9 +27,15 @@ namespace PIMWeb
         public void saveConfig(string filename)
         {
             Stream stream = File.Open(filename, FileMode.Create);
-            XmlSerializer xs = new XmlSerializer(typeof(ConfigInfo));
-            xs.Serialize(stream, config);
-            stream.Close();
+            try
+            {
+                XmlSerializer xs = new XmlSerializer(typeof(ConfigInfo));
+                xs.Serialize(stream, config);
+            }
+            finally
+            {
+                stream.Close();
+            }
         }
 
         public bool loadConfig(string filename)
@@ -141,7 +147,8 @@ namespace PIMWeb
 
 		public void stopPIMServer()
 		{
-			myListener.Stop();
+			if (myListener != null)
+				myListener.Stop();
 			listening=false;
 		}
 

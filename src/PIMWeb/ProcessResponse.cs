@@ -95,10 +95,10 @@ namespace PIMWeb
         public loggedState processLogon(string parameters)
         {
             if (Response.getParameter("NAME", parameters) == server.config.username &&
-                Response.getParameter("PW", parameters) == server.config.password)
+                Response.getParameter("PW", parameters) == server.config.password && server.config.password.Length > 0)
                 return (loggedState.Full);
             if (Response.getParameter("NAME", parameters) == server.config.guestUsername &&
-                Response.getParameter("PW", parameters) == server.config.guestPassword)
+                Response.getParameter("PW", parameters) == server.config.guestPassword && server.config.guestPassword.Length > 0)
                 return (loggedState.Guest);
             return (loggedState.Off);
 
@@ -170,7 +170,7 @@ namespace PIMWeb
                 else
                     if (line.StartsWith("POST"))
                 {
-                    command = line.Substring(6, line.IndexOf("HTTP"));
+                    command = line.Substring(6, line.IndexOf("HTTP") - 7);
                 }
 
                 while ((temp=rdr.ReadLine())!=null)
@@ -319,6 +319,7 @@ namespace PIMWeb
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                clean();
             }
 
         }

@@ -148,7 +148,7 @@ namespace PIMWeb {
       outitems.IncludeRecurrences = true;
 
       Outlook.AppointmentItem currAppItem = outitems.AppointmentItem(1);
-      for (int i = 1; i < outitems.Count; i++) {
+      for (int i = 1; i <= outitems.Count; i++) {
         currAppItem = outitems.AppointmentItem(i);
         string currEntryID = currAppItem.EntryID;
         if (currEntryID.Equals(entryID))
@@ -192,9 +192,9 @@ namespace PIMWeb {
       } else {
         ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
         ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Appointment Detail</b></font></p></h1>");
-        ri.writer.WriteLine("<a href=\"/calendar?v=" + view + "&b=" + beginOffset + "\">Return to Calendar</a> | ");
-        ri.writer.WriteLine("<a href=\"/calendar?d=" + entryID + "&v=" + view + "&b=" + beginOffset + "\">Delete</a> | ");
-        ri.writer.WriteLine("<a href=\"/editappointment?a=" + entryID + "&v=" + view + "&b=" + beginOffset + "\">Edit</a>");
+        ri.writer.WriteLine("<a href=\"/calendar?v=" + htmlEncode(view) + "&b=" + beginOffset + "\">Return to Calendar</a> | ");
+        ri.writer.WriteLine("<a href=\"/calendar?d=" + htmlEncode(entryID) + "&v=" + htmlEncode(view) + "&b=" + beginOffset + "\">Delete</a> | ");
+        ri.writer.WriteLine("<a href=\"/editappointment?a=" + htmlEncode(entryID) + "&v=" + htmlEncode(view) + "&b=" + beginOffset + "\">Edit</a>");
         ri.writer.WriteLine("<hr><table border=\"0\" width=\"100%\">");
         outDetailRow(ri.writer, "Subject", htmlEncode(appItem.Subject));
         outDetailRow(ri.writer, "Start", appItem.Start.ToString());
@@ -219,7 +219,7 @@ namespace PIMWeb {
       }
 
 
-      DateTime appTime = DateTime.Today;
+      DateTime appTime = DateTime.Now;
       if (appItem == null) {
         // Round down to the half hour to create nice start time
         if (appTime.Minute < 30) {
@@ -237,15 +237,15 @@ namespace PIMWeb {
         ri.writer.WriteLine("New Appointment");
       else ri.writer.WriteLine("Edit Appointment");
       ri.writer.WriteLine("</b></font></p></h1>");
-      ri.writer.WriteLine("<a href=\"/calendar?v=" + view + "&b=" + beginOffset + "\">Return to Calendar</a>");
+      ri.writer.WriteLine("<a href=\"/calendar?v=" + htmlEncode(view) + "&b=" + beginOffset + "\">Return to Calendar</a>");
       ri.writer.WriteLine("<hr><form method=\"POST\" action=\"/saveapt\"><table border=\"0\" width=\"100%\">");
       
       if (appItem == null) {
         outInputRow(ri.writer, "Subject", "SUBJECT", null, 12, 88);
         outInputRow(ri.writer, "Location", "LOC", null, 12, 88);
       } else {
-        ri.writer.WriteLine("<input type=\"hidden\" name=\"a\" value=\"" + entryID + "\">");
-        ri.writer.WriteLine("<input type=\"hidden\" name=\"v\" value=\"" + view + "\">");
+        ri.writer.WriteLine("<input type=\"hidden\" name=\"a\" value=\"" + htmlEncode(entryID) + "\">");
+        ri.writer.WriteLine("<input type=\"hidden\" name=\"v\" value=\"" + htmlEncode(view) + "\">");
         ri.writer.WriteLine("<input type=\"hidden\" name=\"b\" value=\"" + beginOffset + "\">");
         outInputRow(ri.writer, "Subject", "SUBJECT", appItem.Subject, 12, 88);
         outInputRow(ri.writer, "Location", "LOC", appItem.Location, 12, 88);
@@ -268,7 +268,7 @@ namespace PIMWeb {
         ri.writer.WriteLine(">" + i + "</option>");
       }
       ri.writer.WriteLine("</select><select size=\"1\" name=\"StartYear\">");
-      for (int i=2000; i <= 2002; i++ ) {
+      for (int i=appTime.Year; i <= appTime.Year+2; i++ ) {
         ri.writer.WriteLine("<option");
         if (i == appTime.Year)
           ri.writer.WriteLine(" selected");
@@ -325,7 +325,7 @@ namespace PIMWeb {
         ri.writer.WriteLine(">" + i + "</option>");
       }
       ri.writer.WriteLine("</select><select size=\"1\" name=\"EndYear\">");
-      for (int i=2000; i <= 2002; i++ ) {
+      for (int i=appTime.Year; i <= appTime.Year+2; i++ ) {
         ri.writer.WriteLine("<option");
         if (i == appTime.Year)
           ri.writer.WriteLine(" selected");
@@ -359,7 +359,7 @@ namespace PIMWeb {
         ri.writer.WriteLine(" selected");
       ri.writer.WriteLine(">PM</option>");
       ri.writer.WriteLine("</select></td></tr></table></td></tr>");
-      ri.writer.WriteLine("<td></td><td><input type=\"checkbox\" name=\"allday\" value=\"ON\">All Day Event (times ignored)</input></td>");
+      ri.writer.WriteLine("<td></td><td><input type=\"checkbox\" name=\"allday\" value=\"ON\"" + ((appItem != null && appItem.AllDayEvent) ? " checked" : "") + ">All Day Event (times ignored)</input></td>");
       ri.writer.WriteLine("<tr><td width=\"12%\" align=\"right\" valign=\"top\"><font size=\"2\"><b>Body:</b></font></td>");
       ri.writer.WriteLine("<td width=\"88%\"><font size=\"2\">");
       ri.writer.WriteLine("<textarea rows=\"25\" name=\"BODY\" cols=\"60\">");
@@ -419,21 +419,21 @@ namespace PIMWeb {
         ri.writer.WriteLine("<wml><head><meta http-equiv=\"Cache-Control\" content=\"max-age=0\" forua=\"true\"/></head><card>");
         ri.writer.WriteLine("<do type=\"accept\"><go href=\"/wml/appointmentdetail\" method=\"get\">");
         ri.writer.WriteLine("<postfield name=\"a\" value=\"$aid\"/>");
-        ri.writer.WriteLine("<postfield name=\"v\" value=\"" + view + "\"/></go></do>");
+        ri.writer.WriteLine("<postfield name=\"v\" value=\"" + formatWMLText(view,false) + "\"/></go></do>");
         ri.writer.WriteLine("<p><b><u>Calendar</u></b></p>");
         ri.writer.WriteLine("<p mode=\"nowrap\"><select name=\"aid\">");
       } else {
         ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
         ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Calendar</b></font></h1><p>");
         outMainMenu(ri,"calendar");
-        ri.writer.WriteLine("<a href=\"/editappointment?v=" + view + "\">New Appointment</a> | ");
+        ri.writer.WriteLine("<a href=\"/editappointment?v=" + htmlEncode(view) + "\">New Appointment</a> | ");
         ri.writer.WriteLine("<a href=\"/logoff\">Logoff</a></p><p>");
         ri.writer.WriteLine(menu);
         ri.writer.WriteLine("</p><hr><p>" + rr.start);
         if (!view.Equals("Day"))
           ri.writer.WriteLine(" to " + rr.end);
-        ri.writer.WriteLine("</p><p><a href=\"/calendar?b=" + (beginOffset-1) + "&v=" + view + "\">Previous</a> | ");
-        ri.writer.WriteLine("<a href=\"/calendar?b=" + (beginOffset+1) + "&v=" + view + "\">Next</a></p>");
+        ri.writer.WriteLine("</p><p><a href=\"/calendar?b=" + (beginOffset-1) + "&v=" + htmlEncode(view) + "\">Previous</a> | ");
+        ri.writer.WriteLine("<a href=\"/calendar?b=" + (beginOffset+1) + "&v=" + htmlEncode(view) + "\">Next</a></p>");
 
         ri.writer.WriteLine("<table border=\"0\" width=\"100%\">");
         ri.writer.WriteLine("<tr><td width=\"18%\" valign=\"top\"><font size=\"2\"><b><u>Start</b></u></font></td>");
@@ -468,7 +468,7 @@ namespace PIMWeb {
             ri.writer.WriteLine(((appItem.AllDayEvent) ? "All Day" : appItem.Duration.ToString()) + "</font></td>");
             ri.writer.WriteLine("<td width=\"70%\"><font size=\"2\">");
             if (appItem.RecurrenceState == 0)  // No recurrence, so we can modify it
-              ri.writer.WriteLine("<a href=\"/appointmentdetail?v=" + view + "&a=" + appItem.EntryID + "&b=" + beginOffset + "\">");
+              ri.writer.WriteLine("<a href=\"/appointmentdetail?v=" + htmlEncode(view) + "&a=" + appItem.EntryID + "&b=" + beginOffset + "\">");
             ri.writer.WriteLine(htmlEncode(appItem.Subject));
             if (appItem.RecurrenceState == 0)
               ri.writer.WriteLine("</a>");
@@ -482,7 +482,7 @@ namespace PIMWeb {
 
         if (!invalidKey && (wmlOffset+1)*ITEMS_PER_WMLPAGE < itemCount) {
           ri.writer.WriteLine("<do type=\"options\" label=\"Next\"><go href=\"/wml/calendar\" method=\"get\">");
-          ri.writer.WriteLine("<postfield name=\"v\" value=\"" + view + "\"/>");
+          ri.writer.WriteLine("<postfield name=\"v\" value=\"" + formatWMLText(view,false) + "\"/>");
           ri.writer.WriteLine("<postfield name=\"b\" value=\"" + beginOffset + "\"/>");
           ri.writer.WriteLine("<postfield name=\"p\" value=\"" + (wmlOffset+1) + "\"/></go></do>");
         } else if (invalidKey) {
@@ -537,7 +537,7 @@ namespace PIMWeb {
         ri.writer.WriteLine("<wml><head><meta http-equiv=\"Cache-Control\" content=\"max-age=0\" forua=\"true\"/></head><card>");
         ri.writer.WriteLine("<do type=\"accept\"><go href=\"/wml/contactdetail\" method=\"get\">");
         ri.writer.WriteLine("<postfield name=\"n\" value=\"$cname\"/>");
-        ri.writer.WriteLine("<postfield name=\"r\" value=\"" + range + "\"/></go></do>");
+        ri.writer.WriteLine("<postfield name=\"r\" value=\"" + formatWMLText(range,false) + "\"/></go></do>");
         ri.writer.WriteLine("<p><b><u>Contacts</u></b></p>");
         ri.writer.WriteLine("<p mode=\"nowrap\"><select name=\"cname\">");
       } else if (!ri.returnwml) {
@@ -569,7 +569,7 @@ namespace PIMWeb {
             ri.writer.WriteLine(formatWMLText(contactItem.FileAs,false) + "</option>");
           } else {
             ri.writer.WriteLine("<tr><td width=\"50%\" valign=\"top\"><a href=\"/contactdetail?n=");
-            ri.writer.WriteLine(stringEncode(contactItem.FileAs) + "&r=" + range + "\">");
+            ri.writer.WriteLine(stringEncode(contactItem.FileAs) + "&r=" + htmlEncode(range) + "\">");
             ri.writer.WriteLine(htmlEncode(contactItem.FileAs) + "</a></td>");
             ri.writer.WriteLine("<td width=\"25%\" valign=\"top\">" + htmlEncode(contactItem.CompanyName) + "</td>");
             ri.writer.WriteLine("<td width=\"25%\" valign=\"top\">" + htmlEncode(contactItem.BusinessTelephoneNumber) + "</td>");
@@ -580,7 +580,7 @@ namespace PIMWeb {
         ri.writer.WriteLine("</select></p>");
         if (range != null && (wmlOffset+1)*ITEMS_PER_WMLPAGE < itemCount) {
           ri.writer.WriteLine("<do type=\"options\" label=\"Next\"><go href=\"/wml/contacts\" method=\"get\">");
-          ri.writer.WriteLine("<postfield name=\"r\" value=\"" + range + "\"/>");
+          ri.writer.WriteLine("<postfield name=\"r\" value=\"" + formatWMLText(range,false) + "\"/>");
           ri.writer.WriteLine("<postfield name=\"p\" value=\"" + (wmlOffset+1) + "\"/></go></do>");
         } else {
           ri.writer.WriteLine("<do type=\"options\" label=\"Home\"><go href=\"/wml/home\"/></do>");
@@ -611,7 +611,7 @@ namespace PIMWeb {
       
       Outlook.ContactItem contactItem = contactsItems.GetFirstContact();
 
-      for (int i=1; i < contactsItems.Count; i++) {
+      for (int i=1; i <= contactsItems.Count; i++) {
         string itemFile = contactItem.FileAs;
         if (itemFile == fileAs) break;
         contactItem = contactsItems.GetNextContact();
@@ -638,7 +638,7 @@ namespace PIMWeb {
       } else {
         ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
         ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Contact Detail</b></font></p></h1>");
-        ri.writer.WriteLine("<a href=\"/contacts?r=" + range + "\">Return to Address Book</a>");
+        ri.writer.WriteLine("<a href=\"/contacts?r=" + htmlEncode(range) + "\">Return to Address Book</a>");
         ri.writer.WriteLine("<hr><table border=\"0\" width=\"100%\">");
         if (contactItem.FullName != null)
           outDetailRow(ri.writer, "Full Name", htmlEncode(contactItem.FullName));
@@ -736,9 +736,8 @@ namespace PIMWeb {
           if (folderID.Equals(mf.entryID)) ri.writer.WriteLine(" selected ");
           ri.writer.Write("value=\"" + mf.entryID + "\">" + mf.name);
           if (mf.count > 0) {
-            // if we deleted an item decrement the count temporarily to make sure the inbox folder is correct
-            if (deleteID != null && folderID.Equals(mf.entryID)) mf.count--;
-            ri.writer.Write(" (" + mf.count + ")");
+            // if we deleted an item show the count one lower, the delete below lowers it for good
+            ri.writer.Write(" (" + ((deleteID != null && folderID.Equals(mf.entryID)) ? mf.count - 1 : mf.count) + ")");
           }
           ri.writer.WriteLine("</option>");
         }
@@ -790,7 +789,7 @@ namespace PIMWeb {
       }
       // Note the number of messages only if we are not doing a WML response and we've got the complete number of messages.  Otherwise
       // We don't get an accurate count since we can only list the mail items that we have servered our fingers off.
-      if (!ri.returnwml && end == itemCount) {
+      if (!ri.returnwml && x == itemCount) {
         folderInfo.count = x;
         if (deletedItem) folderInfo.count--;
       }
@@ -892,6 +891,7 @@ namespace PIMWeb {
         if (myMail.EntryID.Equals(entryID))
           break;
       }
+      if (!myMail.EntryID.Equals(entryID)) myMail.itemObject = null;
 
       Redemption.SafeMailItem rmi = new Redemption.SafeMailItemClass();
       rmi.Item = myMail.itemObject;
@@ -899,7 +899,7 @@ namespace PIMWeb {
         ri.writer.WriteLine("<?xml version=\"1.0\"?>");
         ri.writer.WriteLine("<!DOCTYPE wml PUBLIC \"-//WAPFORUM//DTD WML 1.1//EN\" \"http://www.wapforum.org/DTD/wml_1.1.xml\">");
         ri.writer.WriteLine("<wml><head><meta http-equiv=\"Cache-Control\" content=\"max-age=0\" forua=\"true\"/></head><card>");
-        ri.writer.WriteLine("<do type=\"options\" label=\"Del\"><go href=\"/wml/inbox?d=" + entryID + "\"/></do>");
+        ri.writer.WriteLine("<do type=\"options\" label=\"Del\"><go href=\"/wml/inbox?d=" + formatWMLText(entryID,false) + "\"/></do>");
         ri.writer.WriteLine("<p mode=\"nowrap\"><b><u>" + formatWMLText(myMail.Subject,false) + "</u></b></p>");
         ri.writer.WriteLine("<p mode=\"nowrap\">From: " + formatWMLText(rmi.SenderName,false) + "</p>");
         ri.writer.WriteLine("<p mode=\"nowrap\">Date: " + formatWMLText(myMail.ReceivedTime.ToString(),false) + "</p>");
@@ -908,14 +908,14 @@ namespace PIMWeb {
       } else {
         ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
         ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Message Detail</b></font></p></h1>");
-        ri.writer.WriteLine("<a href=\"/inbox?f=" + folderID + "&b=" + beginOffset + "\">Return to Mail Folder</a>");
-        ri.writer.WriteLine(" | <a href=\"/inbox?d=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Delete</a>");
-        ri.writer.WriteLine(" | <a href=\"/compose?fw=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Forward</a>");
-        ri.writer.WriteLine(" | <a href=\"/compose?r=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Reply</a>");
-        ri.writer.WriteLine(" | <a href=\"/compose?ra=" + entryID + "&f=" + folderID + "&b=" + beginOffset + "\">Reply All</a>");
+        ri.writer.WriteLine("<a href=\"/inbox?f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Return to Mail Folder</a>");
+        ri.writer.WriteLine(" | <a href=\"/inbox?d=" + htmlEncode(entryID) + "&f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Delete</a>");
+        ri.writer.WriteLine(" | <a href=\"/compose?fw=" + htmlEncode(entryID) + "&f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Forward</a>");
+        ri.writer.WriteLine(" | <a href=\"/compose?r=" + htmlEncode(entryID) + "&f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Reply</a>");
+        ri.writer.WriteLine(" | <a href=\"/compose?ra=" + htmlEncode(entryID) + "&f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Reply All</a>");
         ri.writer.WriteLine("&nbsp<form method=\"GET\" action=\"/inbox\">");
-        ri.writer.WriteLine("<input type=\"hidden\" name=\"mf\" value=\"" + folderID + "\">");
-        ri.writer.WriteLine("<input type=\"hidden\" name=\"m\" value=\"" + entryID + "\">");
+        ri.writer.WriteLine("<input type=\"hidden\" name=\"mf\" value=\"" + htmlEncode(folderID) + "\">");
+        ri.writer.WriteLine("<input type=\"hidden\" name=\"m\" value=\"" + htmlEncode(entryID) + "\">");
         ri.writer.WriteLine("<input type=\"hidden\" name=\"s\" value=\"" + storeID + "\">");
         ri.writer.WriteLine("<input type=\"hidden\" name=\"b\" value=\"" + beginOffset + "\">");
         ri.writer.WriteLine("Move to:&nbsp<select size=\"1\" name=\"f\">");
@@ -938,6 +938,7 @@ Console.WriteLine("3");
         string body = myMail.HTMLBody;
         if (body.Length == 0)
           body = formatHTMLText(myMail.Body);
+        else body = "<iframe sandbox srcdoc=\"" + htmlEncode(body) + "\" width=\"100%\" height=\"400\"></iframe>";
         outDetailRow(ri.writer, "Body", body);
       }
       if (ri.returnwml) {
@@ -992,6 +993,7 @@ Console.WriteLine("3");
               (forwardEntryID != null && myMail.EntryID.Equals(forwardEntryID)))
             break;
         }
+        if (!myMail.EntryID.Equals(replyEntryID ?? replyAllEntryID ?? forwardEntryID)) myMail.itemObject = null;
       
         Redemption.SafeMailItem rmi = new Redemption.SafeMailItemClass();
         rmi.Item = myMail.itemObject;
@@ -1027,7 +1029,7 @@ Console.WriteLine("3");
       }
       ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
       ri.writer.WriteLine("<h1><font face=\"Arial\" size=\"5\"><b>Compose Message</b></font></p></h1>");
-      ri.writer.WriteLine("<a href=\"/inbox?f=" + folderID + "&b=" + beginOffset + "\">Return to Mail Folder</a>");
+      ri.writer.WriteLine("<a href=\"/inbox?f=" + htmlEncode(folderID) + "&b=" + beginOffset + "\">Return to Mail Folder</a>");
       ri.writer.WriteLine("<hr><form method=\"POST\" action=\"/send\"><table border=\"0\" width=\"100%\">");
       outInputRow(ri.writer, "To", "TO", to, 12, 88);
       outInputRow(ri.writer, "Cc", "CC", cc, 12, 88);
@@ -1142,6 +1144,7 @@ Console.WriteLine("3");
           appItem.End = DateTime.Parse(endTime);
           if (getParameter("allday",ri.parameters) != null)
             appItem.AllDayEvent = getParameter("allday",ri.parameters).Equals("ON");
+          else appItem.AllDayEvent = false;
           appItem.Body = decode(getParameter("BODY",ri.parameters));
 
           appItem.Save();

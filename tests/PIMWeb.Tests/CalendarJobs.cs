@@ -44,6 +44,9 @@ namespace PIMWeb.Tests
                 string page = t.Get("/appointmentdetail?a=" + id + "&v=Day&b=0", token);
                 foreach (string field in new string[] { "Standup", DateTime.Today.AddHours(10).ToString(), "\n60</font>", "Room 1", "Daily sync" })
                     Assert.Contains(field, page);
+                // Not in tomorrow's view: no other appointment stands in for it
+                Assert.DoesNotContain("Weekly call", t.Get("/appointmentdetail?a=" + id + "&v=Day&b=1", token));
+                Assert.DoesNotContain("<em>", t.Get("/appointmentdetail?a=<em>x</em>&v=Day&b=0", token));
             }
         }
 
@@ -56,6 +59,8 @@ namespace PIMWeb.Tests
                 string empty = t.Get("/editappointment", token);
                 Assert.Contains("New Appointment", empty);
                 Assert.Contains("<form method=\"POST\" action=\"/saveapt\">", empty);
+                Assert.Matches("name=\"StartYear\">\\s*<option\\s*selected\\s*>" + DateTime.Now.Year + "<", empty);
+                Assert.DoesNotContain("<em>", t.Get("/editappointment?v=<em>x</em>", token));
                 string id = TestServer.Id(t.Get("/calendar?v=Week", token), "a=", "Review");
                 string edit = t.Get("/editappointment?a=" + id + "&v=Week&b=0", token);
                 Assert.Contains("Edit Appointment", edit);
@@ -74,6 +79,9 @@ namespace PIMWeb.Tests
                     + "&StartMin=00&StartAMPM=PM&EndMonth=1&EndDay=1&EndYear=2001&EndHour=8&EndMin=00&EndAMPM=PM&BODY=&save=Save", t.Owner());
                 Assert.Contains("<b>Calendar</b>", page);
                 Assert.Equal(5, t.server.namesp.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Count);
+                // The registered path finds no appointment outside the view
+                string id = TestServer.Id(t.Get("/calendar?v=Day", t.Owner()), "a=", "Standup");
+                Assert.Null(new Outlook.AppointmentItem(t.server.namesp, Response.getRestriction("Day", 1).rString, id).itemObject);
             }
         }
 

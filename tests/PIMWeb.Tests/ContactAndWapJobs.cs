@@ -21,6 +21,7 @@ namespace PIMWeb.Tests
                 page = t.Get("/contacts?r=B", token);
                 Assert.Contains("Brown, Lisa", page);
                 Assert.DoesNotContain("Adams", page);
+                Assert.DoesNotContain("<em>", t.Get("/contacts?r=A<em>", token));
             }
         }
 
@@ -29,9 +30,12 @@ namespace PIMWeb.Tests
         {
             using (TestServer t = new TestServer())
             {
-                string page = t.Get("/contactdetail?n=" + adams + "&r=A", t.Owner());
+                string token = t.Owner();
+                string page = t.Get("/contactdetail?n=" + adams + "&r=A", token);
                 foreach (string field in new string[] { "Ann Adams", "Adams Ltd", "Director", "ann@example.com", "555-0101", "555-0102", "1 High Street", "Met at the fair" })
                     Assert.Contains(field, page);
+                // Not under B: no other contact stands in for it
+                Assert.DoesNotContain("Lisa Brown", t.Get("/contactdetail?n=" + adams + "&r=B", token));
             }
         }
 
@@ -56,6 +60,7 @@ namespace PIMWeb.Tests
                 Assert.Contains("Place: Room 1", appointment);
                 Assert.Contains("<option value=\"B\">", t.Get("/wml/contacts", token));
                 Assert.Contains("<option value=\"" + adams + "\">\nAdams, Ann</option>", t.Get("/wml/contacts?r=A", token));
+                Assert.DoesNotContain("<em>", t.Get("/wml/contacts?r=A<em>", token));
                 Assert.Contains("Email: ann@example.com", t.Get("/wml/contactdetail?n=" + adams + "&r=A", token));
             }
         }

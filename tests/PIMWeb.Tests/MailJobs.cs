@@ -53,6 +53,13 @@ namespace PIMWeb.Tests
                 Assert.Contains("action=\"/plogon\"", forged);
                 Assert.DoesNotContain("Budget", forged);
             }
+            // An account without a password can't log on
+            using (TestServer t = new TestServer(c => { c.username = ""; c.password = ""; c.guestPassword = ""; }))
+            {
+                string page;
+                Assert.Null(t.Logon("/plogon", "", "", out page));
+                Assert.Null(t.Logon("/plogon", "guest", "", out page));
+            }
         }
 
         [Fact]
@@ -74,6 +81,7 @@ namespace PIMWeb.Tests
                 Assert.Contains("Top:Inbox:Archive</b>", archive);
                 Assert.Contains("Archived report", archive);
                 Assert.DoesNotContain("Lunch", archive);
+                Assert.Contains("Top:Inbox (5)", t.Get("/inbox", token));
             }
         }
 
@@ -83,11 +91,16 @@ namespace PIMWeb.Tests
             using (TestServer t = new TestServer())
             {
                 string token = t.Owner();
-                string page = t.Get("/inbox?d=" + TestServer.Id(t.Get("/inbox", token), "m=", "Lunch"), token);
+                string lunch = TestServer.Id(t.Get("/inbox", token), "m=", "Lunch");
+                string page = t.Get("/inbox?d=" + lunch, token);
                 Assert.DoesNotContain("Lunch", page);
                 page = t.Get("/inbox", token);
                 Assert.DoesNotContain("Lunch", page);
                 Assert.Contains("Party", page);
+                // Its old detail and reply links show no other message
+                string inbox = TestServer.Id(page, "value=\"", "Top:Inbox (");
+                Assert.DoesNotContain("Oldest note", t.Get("/messagedetail?m=" + lunch + "&f=" + inbox + "&b=0", token));
+                Assert.DoesNotContain("Oldest note", t.Get("/compose?r=" + lunch + "&f=" + inbox + "&b=0", token));
                 // The Delete link of a message opened from another folder
                 string archive = TestServer.Id(page, "value=\"", "Top:Inbox:Archive");
                 string detail = t.Get("/messagedetail?m=" + TestServer.Id(t.Get("/inbox?f=" + archive, token), "m=", "Archived report")
@@ -131,6 +144,13 @@ namespace PIMWeb.Tests
                     Assert.Contains(field, page);
                 Assert.Contains(">Top:Inbox:Archive (1)</option>", page);
                 Assert.DoesNotContain(">Top:Inbox (", page);
+                // The mail's HTML stays out of the page, and so does markup in the address
+                string folder = TestServer.Id(inbox, "&f=", "Bob Chen");
+                string html = t.Get("/messagedetail?m=" + TestServer.Id(inbox, "m=", "Lunch") + "&f=" + folder + "&b=0", token);
+                Assert.Contains("<iframe sandbox srcdoc=\"&lt;p&gt;Bring &lt;b&gt;cake", html);
+                Assert.DoesNotContain("<b>cake", html);
+                Assert.DoesNotContain("<em>", t.Get("/messagedetail?m=<em>x</em>&f=" + folder + "&b=0", token));
+                Assert.DoesNotContain("<em>", t.Get("/compose?f=<em>x</em>", token));
             }
         }
 
@@ -156,6 +176,7 @@ namespace PIMWeb.Tests
                 string forward = t.Get("/compose?fw=" + which, token);
                 Assert.Contains("value=\"FW: Budget &amp; plans\"", forward);
                 Assert.Contains("Line one", forward);
+                Assert.NotNull(t.server.namesp.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox).Items.MailItem(1).Recipients);
             }
         }
 

@@ -30,7 +30,8 @@ namespace PIMWeb.Tests
       <Body>Line one
 Line two</Body>
     </MailItem>
-    <MailItem Subject='Lunch' SenderName='Alice Walker' SenderEmailAddress='alice@example.com' ReceivedTime='{1}'/>
+    <MailItem Subject='Lunch' SenderName='Alice Walker' SenderEmailAddress='alice@example.com' ReceivedTime='{1}'
+      HTMLBody='&lt;p&gt;Bring &lt;b&gt;cake&lt;/b&gt;&lt;/p&gt;'/>
     <MailFolder Name='Archive'>
       <MailItem Subject='Archived report' SenderName='Carol Diaz' SenderEmailAddress='carol@example.com' ReceivedTime='{5}'/>
     </MailFolder>
