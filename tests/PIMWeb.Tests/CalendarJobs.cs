@@ -75,12 +75,13 @@ namespace PIMWeb.Tests
         {
             using (TestServer t = new TestServer())
             {
+                string token = t.Owner();
                 string page = t.Post("/saveapt", "SUBJECT=Dinner&LOC=Home&StartMonth=1&StartDay=1&StartYear=2001&StartHour=7"
-                    + "&StartMin=00&StartAMPM=PM&EndMonth=1&EndDay=1&EndYear=2001&EndHour=8&EndMin=00&EndAMPM=PM&BODY=&save=Save", t.Owner());
+                    + "&StartMin=00&StartAMPM=PM&EndMonth=1&EndDay=1&EndYear=2001&EndHour=8&EndMin=00&EndAMPM=PM&BODY=&save=Save", token);
                 Assert.Contains("<b>Calendar</b>", page);
                 Assert.Equal(5, t.server.namesp.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Count);
                 // The registered path finds no appointment outside the view
-                string id = TestServer.Id(t.Get("/calendar?v=Day", t.Owner()), "a=", "Standup");
+                string id = TestServer.Id(t.Get("/calendar?v=Day", token), "a=", "Standup");
                 Assert.Null(new Outlook.AppointmentItem(t.server.namesp, Response.getRestriction("Day", 1).rString, id).itemObject);
             }
         }
