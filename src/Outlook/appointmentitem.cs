@@ -11,15 +11,14 @@ namespace Outlook
         public AppointmentItem(NameSpace namesp, string r, string entryID)
         {
             outType =  namesp.outType;
-            MAPIFolder cal = (MAPIFolder)namesp.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
+            MAPIFolder cal = namesp.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
             Items items = cal.Items.Restrict(r);
-            AppointmentItem a = (AppointmentItem) items.GetFirstAppointment();
+            AppointmentItem a = items.GetFirstAppointment();
             for (int i=1;i<=items.Count;i++)
             {
-                string tEntryID = a.EntryID;
-                if (tEntryID.Equals(entryID))
+                if (a.EntryID.Equals(entryID))
                     break;
-                a = (AppointmentItem)items.GetNextAppointment();
+                a = items.GetNextAppointment();
             }
             itemObject = a.itemObject;
         }
@@ -76,8 +75,7 @@ namespace Outlook
         {
             get 
 			{ 
-				DateTime dt = (DateTime)outType.InvokeMember("Start",System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
-                return (dt);
+				return (DateTime)outType.InvokeMember("Start",System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
 			}
 			set 
 			{ 
@@ -91,8 +89,7 @@ namespace Outlook
         {
             get
             {
-                DateTime dt = (DateTime)outType.InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
-                return (dt);
+                return (DateTime)outType.InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
             }
             set
             {

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Sockets;
-using Outlook;
 using System.Reflection;
 
 namespace Outlook
@@ -17,7 +15,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("EntryID", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("EntryID", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -26,7 +24,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("FileAs", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("FileAs", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -35,7 +33,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("CompanyName", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("CompanyName", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -44,7 +42,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("FullName", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("FullName", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -53,7 +51,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("JobTitle", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("JobTitle", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -62,7 +60,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("HomeTelephoneNumber", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("HomeTelephoneNumber", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -71,7 +69,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("BusinessAddress", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("BusinessAddress", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -80,7 +78,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("Body", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("Body", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 
@@ -89,7 +87,7 @@ namespace Outlook
         {
             get
             {
-                return (string)outType.InvokeMember("BusinessTelephoneNumber", BindingFlags.Default | BindingFlags.GetProperty, null, itemObject, null);
+                return (string)outType.InvokeMember("BusinessTelephoneNumber", BindingFlags.GetProperty, null, itemObject, null);
             }
         }
 

@@ -1,7 +1,5 @@
 using System;
-using Outlook;
 using System.Reflection;
-using System.Net.Sockets;
 
 namespace Outlook
 {

@@ -22,8 +22,7 @@ namespace Outlook
 		{
 			get
 			{
-				OlObjectClass ret = (OlObjectClass)outType.InvokeMember("Class", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
-                return (ret);
+				return (OlObjectClass)outType.InvokeMember("Class", System.Reflection.BindingFlags.GetProperty, null, itemObject, null);
 			}
 		}
 
