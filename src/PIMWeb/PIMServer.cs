@@ -7,7 +7,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 using Outlook;
-using PIMWeb;
 
 namespace PIMWeb
 {

@@ -7,7 +7,6 @@ using System.Web;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using PIMWeb;
 
 namespace PIMWeb
 {
@@ -254,7 +253,6 @@ namespace PIMWeb
                     if (session == loggedState.Full)
                     {
                         outCookie(writer, "FULL");
-                        session = loggedState.Full;
 
                         if (wml == true)
                             command = "home";
@@ -267,7 +265,6 @@ namespace PIMWeb
                     if (session == loggedState.Guest)
                     {
                         outCookie(writer, "GUEST");
-                        session = loggedState.Guest;
                         command = "calendar";
                         parameters = "";
 
@@ -283,7 +280,6 @@ namespace PIMWeb
                 rInfo.returnwml = wml;
                 rInfo.state = session;
                 rInfo.server = server;
-                rInfo.returnwml = wml;
                 rInfo.validResponses = validResponses;
 
 

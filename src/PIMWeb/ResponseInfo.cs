@@ -1,7 +1,6 @@
 using System.IO;
 using System.Web;
 using Outlook;
-using PIMWeb;
 
 namespace PIMWeb
 {	
