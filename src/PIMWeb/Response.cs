@@ -86,7 +86,7 @@ namespace PIMWeb {
           case '\r':
             break;
           default:
-            if ((short)source[i] <= 127) {
+            if (source[i] <= 127) {
               tmpStr += source[i];
             }
             break;
@@ -150,8 +150,7 @@ namespace PIMWeb {
       Outlook.AppointmentItem currAppItem = outitems.AppointmentItem(1);
       for (int i = 1; i <= outitems.Count; i++) {
         currAppItem = outitems.AppointmentItem(i);
-        string currEntryID = currAppItem.EntryID;
-        if (currEntryID.Equals(entryID))
+        if (currAppItem.EntryID.Equals(entryID))
           break;
         currAppItem = outitems.GetNextAppointment();
       }
@@ -228,7 +227,7 @@ namespace PIMWeb {
           appTime = appTime.AddMinutes(-(appTime.Minute-30));
         }
       } else {
-        appTime = DateTime.Parse(appItem.Start.ToString());
+        appTime = appItem.Start;
       }
       
       ri.writer.WriteLine("<html><head><meta name=\"HandheldFriendly\" content=\"true\"></head><body>");
@@ -306,7 +305,7 @@ namespace PIMWeb {
       if (appItem == null) {
         appTime = appTime.AddHours(1);
       } else {
-        appTime = DateTime.Parse(appItem.End.ToString());
+        appTime = appItem.End;
       }
 
       // End Date
@@ -612,8 +611,7 @@ namespace PIMWeb {
       Outlook.ContactItem contactItem = contactsItems.GetFirstContact();
 
       for (int i=1; i <= contactsItems.Count; i++) {
-        string itemFile = contactItem.FileAs;
-        if (itemFile == fileAs) break;
+        if (contactItem.FileAs == fileAs) break;
         contactItem = contactsItems.GetNextContact();
       }
       Redemption.SafeContactItem rci = new Redemption.SafeContactItemClass();
@@ -817,7 +815,7 @@ namespace PIMWeb {
       string retStr = "";
       
       for (int i=0; i < s.Length; i++) {
-        int cur = (int) s[i];
+        int cur = s[i];
 
         // Do a nybble at once
         int a = cur / 16;
@@ -902,7 +900,7 @@ namespace PIMWeb {
         ri.writer.WriteLine("<do type=\"options\" label=\"Del\"><go href=\"/wml/inbox?d=" + formatWMLText(entryID,false) + "\"/></do>");
         ri.writer.WriteLine("<p mode=\"nowrap\"><b><u>" + formatWMLText(myMail.Subject,false) + "</u></b></p>");
         ri.writer.WriteLine("<p mode=\"nowrap\">From: " + formatWMLText(rmi.SenderName,false) + "</p>");
-        ri.writer.WriteLine("<p mode=\"nowrap\">Date: " + formatWMLText(myMail.ReceivedTime.ToString(),false) + "</p>");
+        ri.writer.WriteLine("<p mode=\"nowrap\">Date: " + formatWMLText(myMail.ReceivedTime,false) + "</p>");
         string txt = myMail.Body;
         ri.writer.WriteLine(formatWMLText(txt.Substring(0, Math.Min(MAX_MSG_SIZE,txt.Length)),true));
       } else {
@@ -931,7 +929,7 @@ Console.WriteLine("3");
         
         ri.writer.WriteLine("<hr><table border=\"0\" width=\"100%\">");
         outDetailRow(ri.writer, "From", htmlEncode(rmi.SenderName));
-        outDetailRow(ri.writer, "Date", myMail.ReceivedTime.ToString());
+        outDetailRow(ri.writer, "Date", myMail.ReceivedTime);
         outDetailRow(ri.writer, "To", htmlEncode(rmi.To));
         outDetailRow(ri.writer, "Cc", htmlEncode(rmi.CC));
         outDetailRow(ri.writer, "Subject", htmlEncode(myMail.Subject));
@@ -998,7 +996,6 @@ Console.WriteLine("3");
         Redemption.SafeMailItem rmi = new Redemption.SafeMailItemClass();
         rmi.Item = myMail.itemObject;
         if (replyAllEntryID != null) {
-          Outlook.MailItem temp = myMail.Reply();
           to = rmi.Sender.Address;
           foreach(Redemption.SafeRecipient rcp in (Redemption.SafeRecipients) rmi.Recipients) {
             if (rcp.Name != rmi.To) {
@@ -1006,24 +1003,22 @@ Console.WriteLine("3");
             }
           }
           cc = rmi.CC;
-          subject = temp.Subject;
+          subject = myMail.Reply().Subject;
           body = "\n\n-----Original Message-----\n";
           body +="From: " + rmi.SenderName + " " + ((rmi.Sender.Address != rmi.SenderName) ? rmi.Sender.Address : "") + "\n";
           body +="Sent: " + myMail.ReceivedTime + "\n";
           body +="Subject: " + myMail.Subject + "\n\n";
           body += rmi.Body;
         } else if (replyEntryID != null) {
-          Outlook.MailItem temp = myMail.Reply();
           to = rmi.Sender.Address;
-          subject = temp.Subject;
+          subject = myMail.Reply().Subject;
           body = "\n\n-----Original Message-----\n";
           body +="From: " + rmi.SenderName + " " + ((rmi.Sender.Address != rmi.SenderName) ? rmi.Sender.Address : "") + "\n";
           body +="Sent: " + myMail.ReceivedTime + "\n";
           body +="Subject: " + myMail.Subject + "\n\n";
           body += rmi.Body;
         } else if (forwardEntryID != null) {
-          Outlook.MailItem temp = myMail.Forward();
-          subject = temp.Subject;
+          subject = myMail.Forward().Subject;
           body = rmi.Body;
         }
       }
