@@ -466,10 +466,10 @@ namespace PIMWeb {
             ri.writer.WriteLine("<td width=\"8%\"><font size=\"2\">");
             ri.writer.WriteLine(((appItem.AllDayEvent) ? "All Day" : appItem.Duration.ToString()) + "</font></td>");
             ri.writer.WriteLine("<td width=\"70%\"><font size=\"2\">");
-            if (appItem.RecurrenceState == 0)  // No recurrence, so we can modify it
+            if (appItem.RecurrenceState == Outlook.OlRecurrenceState.olApptNotRecurring)  // No recurrence, so we can modify it
               ri.writer.WriteLine("<a href=\"/appointmentdetail?v=" + htmlEncode(view) + "&a=" + appItem.EntryID + "&b=" + beginOffset + "\">");
             ri.writer.WriteLine(htmlEncode(appItem.Subject));
-            if (appItem.RecurrenceState == 0)
+            if (appItem.RecurrenceState == Outlook.OlRecurrenceState.olApptNotRecurring)
               ri.writer.WriteLine("</a>");
             ri.writer.WriteLine("</font></td></tr>");
           }
