@@ -10,7 +10,7 @@ namespace PIMWeb.Tests
     public class SettingsAndStart
     {
         [Fact]
-        public void Job1_TheProgramServesThePortOfItsSettingsFile()
+        public void TheProgramServesThePortOfItsSettingsFile()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             string file = Path.Combine(dir, "pimweb.xml");
@@ -45,7 +45,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job18_LoadConfigAndSaveConfig()
+        public void LoadConfigAndSaveConfig()
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "<ConfigInfo><port>9123</port><username>me</username><guestUsername>friend</guestUsername></ConfigInfo>");
@@ -70,7 +70,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job18_EnableFlagsAndDomainTakeEffect()
+        public void EnableFlagsAndDomainTakeEffect()
         {
             using (TestServer t = new TestServer(c => { c.enableWML = false; c.domainName = "example.org"; }))
             {
@@ -88,7 +88,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job19_WrongOrEmptyKeysAreRefused()
+        public void WrongOrEmptyKeysAreRefused()
         {
             Assert.False(LicenseForm.validKey("", "AAAA"));
             Assert.False(LicenseForm.validKey("Jane Doe", ""));

@@ -3,10 +3,10 @@ using Xunit;
 
 namespace PIMWeb.Tests
 {
-    public class MailJobs
+    public class MailPages
     {
         [Fact]
-        public void Job2_LogonPagesForBrowserAndPhone()
+        public void LogonPagesForBrowserAndPhone()
         {
             using (TestServer t = new TestServer())
             {
@@ -23,7 +23,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job3_LogonKeepsTheSessionUntilLogoff()
+        public void LogonKeepsTheSessionUntilLogoff()
         {
             using (TestServer t = new TestServer())
             {
@@ -63,7 +63,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job4_InboxListsTheNewestThreeAndTheFolders()
+        public void InboxListsTheNewestThreeAndTheFolders()
         {
             using (TestServer t = new TestServer())
             {
@@ -86,7 +86,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job5_DeleteTakesTheMessageOutOfTheFolder()
+        public void DeleteTakesTheMessageOutOfTheFolder()
         {
             using (TestServer t = new TestServer())
             {
@@ -112,7 +112,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job6_MoveTakesTheMessageToTheOtherFolder()
+        public void MoveTakesTheMessageToTheOtherFolder()
         {
             using (TestServer t = new TestServer())
             {
@@ -131,7 +131,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job7_MessageDetailShowsTheFieldsAndTheOtherFolders()
+        public void MessageDetailShowsTheFieldsAndTheOtherFolders()
         {
             using (TestServer t = new TestServer())
             {
@@ -155,7 +155,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job8_ComposeReplyReplyAllAndForward()
+        public void ComposeReplyReplyAllAndForward()
         {
             using (TestServer t = new TestServer())
             {
@@ -181,7 +181,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job9_SendUnregisteredSendsNothingAndShowsTheInbox()
+        public void SendUnregisteredSendsNothingAndShowsTheInbox()
         {
             using (TestServer t = new TestServer())
             {

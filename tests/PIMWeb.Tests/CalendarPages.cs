@@ -3,10 +3,10 @@ using Xunit;
 
 namespace PIMWeb.Tests
 {
-    public class CalendarJobs
+    public class CalendarPages
     {
         [Fact]
-        public void Job10_CalendarViewsOffsetsAndDelete()
+        public void CalendarViewsOffsetsAndDelete()
         {
             using (TestServer t = new TestServer())
             {
@@ -35,7 +35,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job11_AppointmentDetail()
+        public void AppointmentDetail()
         {
             using (TestServer t = new TestServer())
             {
@@ -51,7 +51,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job12_NewAndEditAppointmentForms()
+        public void NewAndEditAppointmentForms()
         {
             using (TestServer t = new TestServer())
             {
@@ -71,7 +71,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job13_SaveUnregisteredSavesNothingAndShowsTheCalendar()
+        public void SaveUnregisteredSavesNothingAndShowsTheCalendar()
         {
             using (TestServer t = new TestServer())
             {
@@ -87,7 +87,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job17_GuestGetsTheCalendarOnly()
+        public void GuestGetsTheCalendarOnly()
         {
             using (TestServer t = new TestServer())
             {

@@ -2,12 +2,12 @@ using Xunit;
 
 namespace PIMWeb.Tests
 {
-    public class ContactAndWapJobs
+    public class ContactAndWapPages
     {
         private const string adams = "4164616D732C20416E6E";
 
         [Fact]
-        public void Job14_ContactsOfALetter()
+        public void ContactsOfALetter()
         {
             using (TestServer t = new TestServer())
             {
@@ -26,7 +26,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job15_ContactDetail()
+        public void ContactDetail()
         {
             using (TestServer t = new TestServer())
             {
@@ -40,7 +40,7 @@ namespace PIMWeb.Tests
         }
 
         [Fact]
-        public void Job16_WapPages()
+        public void WapPages()
         {
             using (TestServer t = new TestServer())
             {
